@@ -221,6 +221,9 @@ namespace AlroLin_Wifi_sharing_to_LAN {
                 ushort p = (ushort)_next;
                 _next++;
                 if (_next > PortMax) _next = PortMin;
+                // A port used again is taken from the flow that held it.
+                NatEntry old;
+                if (_rev.TryGetValue(Key(proto, p), out old)) _fwd.Remove($"{proto}:{old.ClientIp}:{old.ClientPort}");
                 _fwd[fk] = p;
                 _rev[Key(proto, p)] = new NatEntry { ClientIp = clientIp, ClientPort = clientPort };
                 return p;

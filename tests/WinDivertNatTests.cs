@@ -74,6 +74,11 @@ namespace AlroLin_Wifi_sharing_to_LAN.Tests {
             byte[] echo = Exchange(Forward, Packet(1, "192.168.137.100", "198.51.100.1", Icmp(8, 7)));
             Assert.Equal(("203.0.113.7", 50002), (Ip(echo, 12), U16(echo, 24)));
             AssertChecksums(echo);
+
+            // Past 60000 the ports start again at 50000, and the flow that held 50000 lets go of it.
+            for (int port = 50003; port <= 60000; port++) Exchange(Forward, Packet(6, "192.168.137.101", "198.51.100.1", Tcp(port, 80)));
+            Assert.Equal(50000, U16(Exchange(Forward, Packet(6, "192.168.137.101", "198.51.100.1", Tcp(1, 80))), 20));
+            Assert.Equal(50001, U16(Exchange(Forward, Packet(6, "192.168.137.100", "198.51.100.1", Tcp(40000, 80))), 20));
         }
 
         [Fact]

@@ -119,6 +119,12 @@ namespace AlroLin_Wifi_sharing_to_LAN {
         private IPAddress GetOrAssign(string mac) {
             if (_leases.TryGetValue(mac, out var ip)) return ip;
             byte[] ipBytes = _serverIp.GetAddressBytes();
+            // Pass over addresses still leased to another client while a free one is left.
+            for (int tries = 0; tries <= 100; tries++) {
+                ipBytes[3] = (byte)_nextHost;
+                if (!_leases.ContainsValue(new IPAddress(ipBytes))) break;
+                if (++_nextHost > 200) _nextHost = 100;
+            }
             ipBytes[3] = (byte)_nextHost;
             _nextHost++;
             if (_nextHost > 200) _nextHost = 100; // recycle — simple policy

@@ -39,9 +39,8 @@ namespace AlroLin_Wifi_sharing_to_LAN {
             _socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _socket.EnableBroadcast = true;
             // Send through the shared interface (IP_UNICAST_IF).
-            uint ipIf = (uint)IPAddress.HostToNetworkOrder(_interfaceIndex);
             if (Environment.OSVersion.Platform == PlatformID.Win32NT) // Windows-only option
-                _socket.SetSocketOption(SocketOptionLevel.IP, (SocketOptionName)31 /* IP_UNICAST_IF */, (int)ipIf);
+                _socket.SetSocketOption(SocketOptionLevel.IP, (SocketOptionName)31 /* IP_UNICAST_IF */, IPAddress.HostToNetworkOrder(_interfaceIndex));
             _socket.Bind(new IPEndPoint(IPAddress.Any, ServerPort));
 
             _running = true;

@@ -126,7 +126,7 @@ namespace AlroLin_Wifi_sharing_to_LAN {
                     if (!isForward) {
                         try {
                             uint sent;
-                            WinDivertSend(handle, buffer, (uint)(int)recv, out sent, ref addr);
+                            WinDivertSend(handle, buffer, recv, out sent, ref addr);
                         } catch { }
                     }
                 }
@@ -154,7 +154,7 @@ namespace AlroLin_Wifi_sharing_to_LAN {
                 } else WriteIp(p, 12, _hostPubIp);
             } else WriteIp(p, 12, _hostPubIp);
 
-            long n = System.Threading.Interlocked.Increment(ref _outCount);
+            long n = Interlocked.Increment(ref _outCount);
             if (n == 1 || n % 100 == 0) _log?.Invoke($"WinDivert: client→net packets NAT'd = {n}");
             SendLocalOutbound(p, len);
         }
@@ -184,12 +184,12 @@ namespace AlroLin_Wifi_sharing_to_LAN {
 
             if (match != null) {
                 // Log the first packet and every 100th.
-                long n = System.Threading.Interlocked.Increment(ref _inCount);
+                long n = Interlocked.Increment(ref _inCount);
                 if (n == 1 || n % 100 == 0) _log?.Invoke($"WinDivert: net→client packets NAT'd = {n}");
                 SendLocalOutbound(p, len);
             } else {
                 // Not for us — put it back on the wire exactly as it arrived.
-                System.Threading.Interlocked.Increment(ref _unmatched);
+                Interlocked.Increment(ref _unmatched);
                 PassThrough(handle, p, len, ref addr);
             }
         }

@@ -214,7 +214,7 @@ namespace AlroLin_Wifi_sharing_to_LAN {
         // ---- allocation ----
 
         private ushort Allocate(byte proto, uint clientIp, ushort clientPort) {
-            string fk = $"{proto}:{clientIp}:{clientPort}";
+            string fk = FwdKey(proto, clientIp, clientPort);
             lock (_fwd) {
                 ushort existing;
                 if (_fwd.TryGetValue(fk, out existing)) return existing;
@@ -223,7 +223,7 @@ namespace AlroLin_Wifi_sharing_to_LAN {
                 if (_next > PortMax) _next = PortMin;
                 // A port used again is taken from the flow that held it.
                 NatEntry old;
-                if (_rev.TryGetValue(Key(proto, p), out old)) _fwd.Remove($"{proto}:{old.ClientIp}:{old.ClientPort}");
+                if (_rev.TryGetValue(Key(proto, p), out old)) _fwd.Remove(FwdKey(proto, old.ClientIp, old.ClientPort));
                 _fwd[fk] = p;
                 _rev[Key(proto, p)] = new NatEntry { ClientIp = clientIp, ClientPort = clientPort };
                 return p;
@@ -235,6 +235,7 @@ namespace AlroLin_Wifi_sharing_to_LAN {
         }
 
         private static int Key(byte proto, ushort port) { return (proto << 16) | port; }
+        private static string FwdKey(byte proto, uint clientIp, ushort clientPort) { return $"{proto}:{clientIp}:{clientPort}"; }
         private static uint ReadIp(byte[] b, int off) { return ((uint)b[off] << 24) | ((uint)b[off + 1] << 16) | ((uint)b[off + 2] << 8) | b[off + 3]; }
         private static void WriteIp(byte[] b, int off, byte[] ip) { b[off] = ip[0]; b[off + 1] = ip[1]; b[off + 2] = ip[2]; b[off + 3] = ip[3]; }
         private static byte[] IpBytes(uint ip) { return new byte[] { (byte)(ip >> 24), (byte)(ip >> 16), (byte)(ip >> 8), (byte)ip }; }
